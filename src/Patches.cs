@@ -13,7 +13,7 @@ internal static class LevelGeneratorStartPatch
     private static void Postfix(LevelGenerator __instance)
     {
         LimbPartTemplate.Register(__instance);
-        // Varje nivå börjar med alla lemmar; Photon är uppe.
+        // Varje nivå börjar med alla lemmar; nu är Photon uppe för händelserna.
         LimbState.ResetAll();
         LimbNetwork.EnsureRegistered();
     }
