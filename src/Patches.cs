@@ -33,7 +33,7 @@ internal static class PlayerAvatarStartPatch
     private static void Postfix(PlayerAvatar __instance)
     {
         __instance.gameObject.AddComponent<LimbVisuals>().Init(__instance);
-        if (Plugin.Cfg.DumpHierarchy.Value && __instance.playerAvatarVisuals != null) Dump(__instance.playerAvatarVisuals.transform, 0);
+        if (Plugin.Cfg.DumpHierarchy.Value) Dump(__instance.playerAvatarVisuals.transform, 0);
     }
 
     private static void Dump(Transform transform, int depth)
