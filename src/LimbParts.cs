@@ -79,10 +79,10 @@ internal static class LimbParts
     internal static void OnRevive(PlayerAvatar avatar)
     {
         if (!HasParts(avatar)) return;
-        var head = Find(avatar, BodyParts.Torso)!;
-        head.ReleaseLocalGrab();
+        var torso = Find(avatar, BodyParts.Torso)!;
+        torso.ReleaseLocalGrab();
 
-        if (SemiFunc.IsMasterClientOrSingleplayer()) head.Hide();
+        if (SemiFunc.IsMasterClientOrSingleplayer()) torso.Hide();
 
         // Varje spelare styr sin egen status.
         if (!SemiFunc.IsMultiplayer() || avatar.photonView.IsMine)
