@@ -6,7 +6,7 @@ namespace RepoLimbMod;
 internal sealed class LimbVisuals : MonoBehaviour
 {
     private PlayerAvatar avatar = null!;
-    private Limb shown;
+    private Limb hidden;
 
     internal BodyParts? Parts { get; private set; }
 
@@ -36,7 +36,7 @@ internal sealed class LimbVisuals : MonoBehaviour
                     if (renderer != null && renderer.enabled) renderer.enabled = false;
                 }
             }
-            else if ((shown & limb) != 0)
+            else if ((hidden & limb) != 0)
             {
                 // Lemmen är tillbaka: visa den igen.
                 foreach (var renderer in Parts.Renderers[i])
@@ -45,6 +45,6 @@ internal sealed class LimbVisuals : MonoBehaviour
                 }
             }
         }
-        shown = lost;
+        hidden = lost;
     }
 }
