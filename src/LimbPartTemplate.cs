@@ -75,12 +75,12 @@ internal static class LimbPartTemplate
 
         template.AddComponent<LimbPart>();
 
-        var kept = new StringBuilder("Kroppsdelsmall skapad. Borttaget: ");
-        kept.Append(string.Join(", ", dropped)).Append(". Kvar: ");
+        var message = new StringBuilder("Kroppsdelsmall skapad. Borttaget: ");
+        message.Append(string.Join(", ", dropped)).Append(". Kvar: ");
         var names = new List<string>();
         foreach (var component in template.GetComponents<Component>()) names.Add(component.GetType().Name);
-        kept.Append(string.Join(", ", names));
-        Plugin.Log.LogInfo(kept.ToString());
+        message.Append(string.Join(", ", names));
+        Plugin.Log.LogInfo(message.ToString());
         return template;
     }
 
